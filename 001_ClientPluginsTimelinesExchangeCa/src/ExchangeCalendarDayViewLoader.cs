@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// Loads calendar meetings for the day view on a background thread and reports them per
+    /// timeline.
+    /// </summary>
+    public class ExchangeCalendarDayViewLoader : IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _office365CalenderService;
+        private readonly IPE _iIpe;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _office365CalenderService = office365CalenderService;
+            _iIpe = iIpe;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime,
+            DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            // Runs off the calling thread; onLoadComplete is invoked on the worker thread, not the
+            // caller's.
+            ThreadHelper.QueueUserWorkItem(() =>
+            {
+                // Events are fetched once and shared by every requested timeline.
+                var calendarEvents = _office365CalenderService.GetEventsAsync(_credentials, fromLocalTime, toLocalTime).Result;
+
+                var resultDictionary = new Dictionary<Timeline, DayViewLoadResult>();
+                // Only the keys matter here; the timestamp values are not read.
+                foreach (var key in timelinesWithTimestamps.Keys)
+                {
+                    // Each timeline gets its own entity instances, since entities are created for
+                    // one timeline.
+                    Func<Group> createEmptyGroup = () => _timelineEntityFactory.Create<Group>(key);
+                    Func<Activity> createEmptyActivity = () => _timelineEntityFactory.Create<Activity>(key);
+
+                    var activities = OfficeDayViewLoader.CreateActivities(calendarEvents, createEmptyGroup, createEmptyActivity);
+                    // Calendar meetings bring no folders, so an empty array is passed.
+                    var result = new DayViewLoadResult(activities, new Folder[0], null);
+                    resultDictionary.Add(key, result);
+                }
+
+                // The error argument is always null here; an exception thrown by the fetch is not
+                // passed to this callback.
+                onLoadComplete(resultDictionary, null);
+            });
+        }
+
+    }
+}

@@ -42,15 +42,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var fromLocal = shift.GetDayStart(startDate);
             var toLocal = shift.GetDayEnd(endDate);
 
-            // Blocks the caller until all events for the range are fetched; a failed fetch
-            // surfaces here as an exception.
-            var calendarEvents = _office365CalenderService.GetEventsAsync(_credentials, fromLocal, toLocal).Result;
             // Groups and activities are created through the factory so each belongs to the
             // requested timeline.
             Func<Group> createEmptyGroup = () => _timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> createEmptyActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
 
-            var exchangeActivities = OfficeDayViewLoader.CreateActivities(calendarEvents, createEmptyGroup, createEmptyActivity);
+            // Blocks the caller until all events for the range are fetched; a failed fetch
+            // surfaces here as an exception.
+            var exchangeActivities = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, createEmptyGroup, createEmptyActivity,
+                fromLocal, toLocal, _office365CalenderService, _iIpe.Decrypt, shift);
 
             // Sorted by end time, latest first. Because of yield, the fetch runs only when
             // enumeration starts, not when Enumerate is called.

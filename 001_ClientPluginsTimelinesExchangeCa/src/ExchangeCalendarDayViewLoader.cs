@@ -40,9 +40,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // caller's.
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                // Events are fetched once and shared by every requested timeline.
-                var calendarEvents = _office365CalenderService.GetEventsAsync(_credentials, fromLocalTime, toLocalTime).Result;
-
                 var resultDictionary = new Dictionary<Timeline, DayViewLoadResult>();
                 // Only the keys matter here; the timestamp values are not read.
                 foreach (var key in timelinesWithTimestamps.Keys)
@@ -52,7 +49,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     Func<Group> createEmptyGroup = () => _timelineEntityFactory.Create<Group>(key);
                     Func<Activity> createEmptyActivity = () => _timelineEntityFactory.Create<Activity>(key);
 
-                    var activities = OfficeDayViewLoader.CreateActivities(calendarEvents, createEmptyGroup, createEmptyActivity);
+                    var activities = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)key, createEmptyGroup, createEmptyActivity,
+                        fromLocalTime, toLocalTime, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.StartOfDay);
                     // Calendar meetings bring no folders, so an empty array is passed.
                     var result = new DayViewLoadResult(activities, new Folder[0], null);
                     resultDictionary.Add(key, result);

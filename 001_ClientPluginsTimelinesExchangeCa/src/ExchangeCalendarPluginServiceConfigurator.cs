@@ -1,6 +1,7 @@
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using ManicTime;
 using ManicTime.Office365Calendar;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 

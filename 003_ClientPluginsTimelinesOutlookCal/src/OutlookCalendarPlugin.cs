@@ -11,8 +11,9 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using Finkit.ManicTime.Client.Wizard.Timelines;
-using Finkit.ManicTime.Shared.AuxInfo;
 using ManicTime;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
@@ -29,7 +30,26 @@ public class OutlookCalendarPlugin
     /// this string alone.
     /// </summary>
     public const string TimelineTypeName = "ManicTime/OutlookCalendar";
-    
+
+    public OutlookCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry, PluginContext pluginContext, OutlookCalendarDayViewLoader loader,
+        Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+        OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(NameTranslationKey))
+            .WithAllowMultipleInstances(true);
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () =>
+            new OutlookCalendarTimeline(timelineType, SourceTypeName, "Outlook Calendar Timeline", t => t.TimelineType.GetDefaultDisplayName()));
+        timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName, () => new SingleGroupActivity());
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(NameTranslationKey), false)
+            .WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+        sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+        sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, outlookCalendarActivityFetcher);
+    }
 }
 
 public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
@@ -39,6 +59,7 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
         // Both loaders are singletons, so one instance is shared by every timeline of this type.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }
 
@@ -54,16 +75,16 @@ public class OutlookCalendar
 public class OutlookCalendarTimeline : Timeline
 {
     /// <summary>
-    /// The getter reads under the display-name key but the setter writes "OutlookCalendar", and
-    /// when the read yields null it assigns an empty list, so callers never get null.
+    /// Stored under "OutlookCalendar"; when the read yields null the getter assigns an empty list,
+    /// so callers never get null.
     /// </summary>
-    public List<OutlookCalendar> OutlookCalendars { get => GetPropertyValueOrDefault<List<OutlookCalendar>>(AppLanguage.ManicTimeCalendarsDisplayName) ?? (OutlookCalendars = []); set => Properties["OutlookCalendar"] = value;}
+    public List<OutlookCalendar> OutlookCalendars { get => GetPropertyValueOrDefault<List<OutlookCalendar>>("OutlookCalendar") ?? (OutlookCalendars = []); set => Properties["OutlookCalendar"] = value;}
 
     public bool UseCategories
     {
         // When no stored value is found, reading this stores true and returns it, so categories
         // default to on.
-        get => GetPropertyValueOrDefault<bool?>(AppLanguage.ManicTimeUseCategoriesDisplayName) ?? (UseCategories = true);
+        get => GetPropertyValueOrDefault<bool?>("UseCategories") ?? (UseCategories = true);
         set => Properties["UseCategories"] = value;
     }
 

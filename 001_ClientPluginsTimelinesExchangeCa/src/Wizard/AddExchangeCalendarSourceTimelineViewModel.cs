@@ -9,7 +9,6 @@ using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
-using Finkit.ManicTime.Common.Extending;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
@@ -264,8 +263,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ExchangeCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (ExchangeCalendarTimeline)timelineFactory.Create("Microsoft", "Microsoft");
-                    timeline.SourceTypeName = "Microsoft";
+                    timeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "Microsoft");
+                    timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                     timeline = (ExchangeCalendarTimeline)State.EditedTimeline;

@@ -1,0 +1,10 @@
+using System.IO;
+
+/// <summary>
+/// The step of the hidden string table that would unpack its resource stream. No decoder is
+/// written here: the stream is handed back as it is given.
+/// </summary>
+internal static class u
+{
+    public static Stream ef(Stream stream) => stream;
+}

@@ -7,12 +7,13 @@ namespace Tests;
 /// <summary>A plug-in host over a fresh data folder, loading the given parts as the example does.</summary>
 public sealed class TestHost : IDisposable
 {
-    public TestHost(Action<IServiceCollection> addServices, params Assembly[] parts)
+    public TestHost(string dataDir, Action<IServiceCollection> addServices, params Assembly[] parts)
     {
+        DataDir = dataDir;
         Host = new PluginHost(DataDir, addServices, parts);
     }
 
-    public TestHost(params Assembly[] parts) : this(_ => { }, parts)
+    public TestHost(params Assembly[] parts) : this(NewTempDir(), _ => { }, parts)
     {
     }
 
@@ -23,7 +24,21 @@ public sealed class TestHost : IDisposable
         return dir;
     }
 
-    public string DataDir { get; } = NewTempDir();
+    public string DataDir { get; }
+
+    /// <summary>Polls until the condition holds, for ten seconds at most.</summary>
+    public static bool WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                return false;
+            Thread.Sleep(50);
+        }
+
+        return true;
+    }
 
     public PluginHost Host { get; }
 

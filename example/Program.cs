@@ -91,7 +91,7 @@ Console.WriteLine($"timeline {timeline.TimelineType.TypeName} \"{timeline.Displa
 void Print(IEnumerable<Activity> activities)
 {
     foreach (var activity in activities)
-        Console.WriteLine($"  {activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm}  {activity.DisplayName}  [{activity.Group?.DisplayName}]{(activity.IsActive ? "" : " (inactive)")}");
+        Console.WriteLine($"  {activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm}  {activity.DisplayName}  [{activity.Group?.DisplayName} #{activity.Group?.Color:x6}]{(activity.IsActive ? "" : " (inactive)")}");
 }
 
 switch (command)

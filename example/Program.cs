@@ -94,28 +94,28 @@ void Print(IEnumerable<Activity> activities)
         Console.WriteLine($"  {activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm}  {activity.DisplayName}  [{activity.Group?.DisplayName} #{activity.Group?.Color:x6}]{(activity.IsActive ? "" : " (inactive)")}");
 }
 
-switch (command)
+try
 {
-    case "dayview":
-        var (result, error) = host.LoadDayView(timeline, fromDay.AsStartDateTime(dayStartShift), toDay.AsEndDateTime(dayStartShift));
-        if (error != null)
-            Console.WriteLine($"error: {error.Message}");
-        if (result != null)
-            Print(result.Activities);
-        break;
-    case "report":
-        try
-        {
+    switch (command)
+    {
+        case "dayview":
+            var (result, error) = host.LoadDayView(timeline, fromDay.AsStartDateTime(dayStartShift), toDay.AsEndDateTime(dayStartShift));
+            if (error != null)
+                Console.WriteLine($"error: {error.Message}");
+            if (result != null)
+                Print(result.Activities);
+            break;
+        case "report":
             Print(host.Enumerate(timeline, fromDay, toDay).ToArray());
-        }
-        catch (Exception e)
-        {
-            Console.WriteLine($"error: {(e as AggregateException)?.InnerException?.Message ?? e.Message}");
-        }
-        break;
-    default:
-        Console.Error.WriteLine(usage);
-        return 2;
+            break;
+        default:
+            Console.Error.WriteLine(usage);
+            return 2;
+    }
+}
+catch (Exception e)
+{
+    Console.WriteLine($"error: {(e as AggregateException)?.InnerException?.Message ?? e.Message}");
 }
 
 foreach (var saved in host.Services.GetRequiredService<TimelinesMessageClient>().SavedTimelines)

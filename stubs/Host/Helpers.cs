@@ -17,7 +17,18 @@ namespace Finkit.ManicTime.Shared.Helpers
 
     public static class ThreadHelper
     {
-        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
+        /// <summary>Runs the action on the thread pool; what it throws is logged, as the host does.</summary>
+        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Logging.ApplicationLog.WriteError(e);
+            }
+        });
     }
 
     public static class SharedDateTimeHelper

@@ -138,7 +138,7 @@ namespace Finkit.ManicTime.Client
             _services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[timeline.TimelineType.TypeName]
                 .BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, fromLocalTime, toLocalTime,
                     (results, error) => reported.TrySetResult((results[timeline], error)));
-            return reported.Task.Wait(TimeSpan.FromMinutes(1)) ? reported.Task.Result : throw new TimeoutException("The day view did not report.");
+            return reported.Task.Wait(TimeSpan.FromSeconds(20)) ? reported.Task.Result : throw new TimeoutException("The day view did not report.");
         }
 
         /// <summary>The report of the fetcher registered for the timeline's type over a range of day numbers.</summary>

@@ -1,5 +1,4 @@
 using ClientPlugins.Timelines.GoogleCalendar;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Client.Wizard;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -94,18 +93,8 @@ public class GoogleCalendarTests
     {
         var good = NewTimeline("home");
         var failing = NewTimeline("gone");
-        var reports = new List<(Timeline Timeline, DayViewLoadResult Result, Exception Error)>();
-        var done = new CountdownEvent(2);
+        var reports = _host.LoadEach(Type, new DateTime(2026, 12, 15), new DateTime(2026, 12, 16), failing, good);
 
-        _host.Get<SourceTypeRegistry>().DayViewLoaders[Type].BeginLoad(new Dictionary<Timeline, object> { [failing] = null, [good] = null },
-            new DateTime(2026, 12, 15), new DateTime(2026, 12, 16), (results, error) =>
-            {
-                lock (reports)
-                    reports.AddRange(results.Select(r => (r.Key, r.Value, error)));
-                done.Signal();
-            });
-
-        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
         var failed = Assert.Single(reports, r => r.Timeline == failing);
         Assert.Null(failed.Result);
         Assert.Contains("gone", failed.Error.InnerException?.Message ?? failed.Error.Message);

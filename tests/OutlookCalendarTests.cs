@@ -1,5 +1,4 @@
 using ClientPlugins.Timelines.OutlookCalendar;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Client.Wizard;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -57,19 +56,9 @@ public class OutlookCalendarTests
     [Fact]
     public void DayViewReportsEachTimelineWithTheErrorWhenTheMailClientCantBeReached()
     {
-        var timelines = new[] { NewTimeline(), NewTimeline() };
-        var reports = new List<(Timeline Timeline, DayViewLoadResult Result, Exception Error)>();
-        var done = new CountdownEvent(2);
+        Timeline[] timelines = [NewTimeline(), NewTimeline()];
+        var reports = _host.LoadEach(Type, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), timelines);
 
-        _host.Get<SourceTypeRegistry>().DayViewLoaders[Type].BeginLoad(timelines.ToDictionary(t => (Timeline)t, _ => (object)null),
-            new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), (results, error) =>
-            {
-                lock (reports)
-                    reports.AddRange(results.Select(r => (r.Key, r.Value, error)));
-                done.Signal();
-            });
-
-        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
         Assert.Equal(timelines, reports.Select(r => r.Timeline));
         Assert.All(reports, r => Assert.Null(r.Result));
         Assert.All(reports, r => Assert.NotNull(r.Error));

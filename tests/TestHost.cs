@@ -1,5 +1,8 @@
 using System.Reflection;
 using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Client.Wizard;
+using Finkit.ManicTime.Plugins.Timelines;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Tests;
@@ -43,6 +46,23 @@ public sealed class TestHost : IDisposable
     public PluginHost Host { get; }
 
     public T Get<T>() => Host.Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// Runs the day-view loader of the type over the timelines and collects each one's report, in
+    /// the order the loader gives them (30 seconds at most).
+    /// </summary>
+    public List<(Timeline Timeline, DayViewLoadResult Result, Exception Error)> LoadEach(string timelineType, DateTime from, DateTime to, params Timeline[] timelines)
+    {
+        var reports = new List<(Timeline Timeline, DayViewLoadResult Result, Exception Error)>();
+        Get<SourceTypeRegistry>().DayViewLoaders[timelineType].BeginLoad(timelines.ToDictionary(t => t, _ => (object)null), from, to,
+            (results, error) =>
+            {
+                lock (reports)
+                    reports.AddRange(results.Select(r => (r.Key, r.Value, error)));
+            });
+        Assert.True(WaitUntil(() => { lock (reports) return reports.Count >= timelines.Length; }));
+        return reports;
+    }
 
     public void Dispose() => Host.Dispose();
 }

@@ -130,17 +130,37 @@ public class ExchangeCalendarTests
     }
 
     [Fact]
-    public void TokenExpiringWithinHalfAnHourIsRefreshedSilentlyFromTheCache()
+    public void TokenExpiringWithinHalfAnHourIsRefreshedSilentlyFromTheTimelinesCache()
     {
-        var credentials = _host.Get<Office365Credentials>();
-        credentials.SerializedTokenCache = Encoding.UTF8.GetBytes("bob");
-        credentials.ValidUntilUtc = DateTime.UtcNow.AddMinutes(29);
-        var timeline = NewTimeline();
+        var timeline = SignedInAs("bob", DateTime.UtcNow.AddMinutes(29));
 
         var activities = _host.Host.Enumerate(timeline, Day(14), Day(14)).ToArray();
 
         Assert.Equal(["Bob only"], activities.Select(a => a.DisplayName));
-        Assert.Equal(credentials.AccessToken, Assert.Single(_host.Get<TimelinesMessageClient>().SavedTimelines).Properties["AccessToken"]);
+        var saved = Assert.Single(_host.Get<TimelinesMessageClient>().SavedTimelines);
+        Assert.Equal(_host.Get<Office365Credentials>().AccessToken, saved.Properties["AccessToken"]);
+        Assert.Equal("bob", Encoding.UTF8.GetString(((int[])saved.Properties["SerializedTokenCache"]).Select(b => (byte)b).ToArray()));
+    }
+
+    [Fact]
+    public void EachTimelineOfADayViewLoadsWithItsOwnSignIn()
+    {
+        var bob = SignedInAs("bob", new DateTime(2020, 1, 1));
+        var anna = SignedInAs("anna", new DateTime(2020, 1, 1));
+
+        var reports = _host.LoadEach(Type, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), bob, anna);
+
+        Assert.Equal(["Bob only"], reports.Single(r => r.Timeline == bob).Result.Activities.Select(a => a.DisplayName));
+        Assert.Equal(["Sync @ Room 4. [A, B]", "Review", "Offsite"], reports.Single(r => r.Timeline == anna).Result.Activities.Select(a => a.DisplayName));
+    }
+
+    private ExchangeCalendarTimeline SignedInAs(string user, DateTime validUntilUtc)
+    {
+        var timeline = NewTimeline();
+        timeline.ValidUntilUtc = validUntilUtc.ToString("o");
+        timeline.SerializedTokenCache = Encoding.UTF8.GetBytes(user).Select(b => (int)b).ToArray();
+        timeline.SerializedTokenCacheFormat = Office365Credentials.TokenCacheFormat;
+        return timeline;
     }
 
     [Fact]

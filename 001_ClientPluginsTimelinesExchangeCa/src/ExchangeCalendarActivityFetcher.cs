@@ -47,9 +47,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Group> createEmptyGroup = () => _timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> createEmptyActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
 
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeTimeline.AccessToken != null)
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
             // Blocks the caller until all events for the range are fetched; a failed fetch
             // surfaces here as an exception.
-            var exchangeActivities = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, createEmptyGroup, createEmptyActivity,
+            var exchangeActivities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, createEmptyGroup, createEmptyActivity,
                 fromLocal, toLocal, _office365CalenderService, _iIpe.Decrypt, shift);
 
             // Sorted by end time, latest first. Because of yield, the fetch runs only when

@@ -49,7 +49,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     Func<Group> createEmptyGroup = () => _timelineEntityFactory.Create<Group>(key);
                     Func<Activity> createEmptyActivity = () => _timelineEntityFactory.Create<Activity>(key);
 
-                    var activities = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)key, createEmptyGroup, createEmptyActivity,
+                    var timeline = (ExchangeCalendarTimeline)key;
+                    if (timeline.AccessToken != null)
+                        _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+                    var activities = ExchangeCalendarImporter.GetEvents(timeline, createEmptyGroup, createEmptyActivity,
                         fromLocalTime, toLocalTime, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.StartOfDay);
                     // Calendar meetings bring no folders, so an empty array is passed.
                     var result = new DayViewLoadResult(activities, new Folder[0], null);

@@ -30,6 +30,7 @@ public class DocumentRetrieverTests
         Assert.Null(visio.GetDocument(new ApplicationInfo { ProcessName = "notepad" }));
         // The COM lookup of the running drawing program fails here: there is no COM.
         Assert.Throws<COMException>(() => visio.GetDocument(new ApplicationInfo { ProcessName = "visio" }));
+        Assert.Throws<COMException>(() => visio.GetDocument(new ApplicationInfo { ProcessName = "VISIO" }));
         Assert.Null(host.Host.GetDocument(new ApplicationInfo { ProcessName = "visio", ProductMajorPart = 16 }));
     }
 

@@ -170,7 +170,10 @@ public class ExchangeCalendarTests
         timeline.AccessToken = null;
 
         var error = Assert.Throws<Exception>(() => _host.Host.Enumerate(timeline, Day(14), Day(14)).ToArray());
+        var report = Assert.Single(_host.LoadEach(Type, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), timeline));
 
         Assert.Equal("Access token is unavailable! Please authenticate again.", error.Message);
+        Assert.Null(report.Result);
+        Assert.Equal(error.Message, report.Error.Message);
     }
 }

@@ -40,28 +40,34 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // caller's.
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                var resultDictionary = new Dictionary<Timeline, DayViewLoadResult>();
-                // Only the keys matter here; the timestamp values are not read.
-                foreach (var key in timelinesWithTimestamps.Keys)
+                try
                 {
-                    // Each timeline gets its own entity instances, since entities are created for
-                    // one timeline.
-                    Func<Group> createEmptyGroup = () => _timelineEntityFactory.Create<Group>(key);
-                    Func<Activity> createEmptyActivity = () => _timelineEntityFactory.Create<Activity>(key);
+                    var resultDictionary = new Dictionary<Timeline, DayViewLoadResult>();
+                    // Only the keys matter here; the timestamp values are not read.
+                    foreach (var key in timelinesWithTimestamps.Keys)
+                    {
+                        // Each timeline gets its own entity instances, since entities are created for
+                        // one timeline.
+                        Func<Group> createEmptyGroup = () => _timelineEntityFactory.Create<Group>(key);
+                        Func<Activity> createEmptyActivity = () => _timelineEntityFactory.Create<Activity>(key);
 
-                    var timeline = (ExchangeCalendarTimeline)key;
-                    if (timeline.AccessToken != null)
-                        _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
-                    var activities = ExchangeCalendarImporter.GetEvents(timeline, createEmptyGroup, createEmptyActivity,
-                        fromLocalTime, toLocalTime, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.StartOfDay);
-                    // Calendar meetings bring no folders, so an empty array is passed.
-                    var result = new DayViewLoadResult(activities, new Folder[0], null);
-                    resultDictionary.Add(key, result);
+                        var timeline = (ExchangeCalendarTimeline)key;
+                        if (timeline.AccessToken != null)
+                            _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+                        var activities = ExchangeCalendarImporter.GetEvents(timeline, createEmptyGroup, createEmptyActivity,
+                            fromLocalTime, toLocalTime, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.StartOfDay);
+                        // Calendar meetings bring no folders, so an empty array is passed.
+                        var result = new DayViewLoadResult(activities, new Folder[0], null);
+                        resultDictionary.Add(key, result);
+                    }
+
+                    onLoadComplete(resultDictionary, null);
                 }
-
-                // The error argument is always null here; an exception thrown by the fetch is not
-                // passed to this callback.
-                onLoadComplete(resultDictionary, null);
+                catch (Exception e)
+                {
+                    // A failed fetch reports every timeline with no result and the error.
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
+                }
             });
         }
 

@@ -129,11 +129,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(globCredentials.ValidUntilUtc);
             // The token cache is stored on the timeline as one int per byte.
             timeline.SerializedTokenCache = globCredentials.SerializedTokenCache.Select(_ => (int)_).ToArray();
+            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
             // This blocks on the save; the returned timestamp must be copied back so later saves
             // of this timeline carry the current value.
             var updatedTimeline = timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
             timeline.Timestamp = updatedTimeline.Timestamp;
-            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
         }
     }
 }

@@ -79,6 +79,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(category, "Color", BindingFlags.GetProperty));
                         group.SourceId = group.DisplayName;
                         groups.Add(group);
+                        Marshal.ReleaseComObject(category);
                     }
                     Marshal.ReleaseComObject(categories);
                 }
@@ -205,6 +206,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(e);
                         e = filteredEvents.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, filteredEvents, null);
                     }
+                    Marshal.ReleaseComObject(filteredEvents);
                     Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(calendarSource);
                 }
@@ -275,10 +277,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 try
                 {
-                    object defaultFolderType = fol.GetType().InvokeMember("DefaultMessageClass", System.Reflection.BindingFlags.GetProperty, null, fol, null);
+                    object defaultFolderType = fol.GetType().InvokeMember("DefaultItemType", System.Reflection.BindingFlags.GetProperty, null, fol, null);
 
                     var folderName = fol.GetType().InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, fol, null);
-                    // A default message class of 1 marks a calendar folder.
+                    // A default item type of 1 (appointment items) marks a calendar folder.
                     if ((int)defaultFolderType == 1)
                     {
                         calendarFolders.Add(

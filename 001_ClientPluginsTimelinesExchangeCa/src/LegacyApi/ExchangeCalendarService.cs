@@ -39,8 +39,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                 MaxEntriesReturnedSpecified = (ArrayLookup.GetInt(2) != 0),
             };
             // The server call happens here, inside this method, so failures surface directly from
-            // it rather than during enumeration.
-            return GetCalendarItems(client, view);
+            // it rather than during enumeration. The client is closed after the call, or aborted
+            // when the call fails.
+            try
+            {
+                var items = GetCalendarItems(client, view);
+                client.Close();
+                return items;
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
         }
 
         /// <summary>

@@ -182,11 +182,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 if (editedTimeline.AccessToken != null)
                     credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
 
-                // Editing starts the connection test on load and then disables the manual test
-                // button, which is re-enabled only if that test fails.
+                // Editing disables the manual test button and then starts the connection test on
+                // load; the button is re-enabled only if that test fails.
                 silentRetryAlreadyDone = true;
-                InitTestConnection();
                 TestConnectionCommand.CanExecute = false;
+                InitTestConnection();
             }
         }
 
@@ -333,11 +333,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         protected override void OnCancel()
         {
             // Cancel only has an effect while a connection test is running, because cts is set for
-            // that call and cleared in its finally block; the page closes only in that case.
-            if (cts != null)
+            // that call and cleared in its finally block; the page closes only in that case. It is
+            // read once, since that finally block may clear it on another thread.
+            var tokenSource = cts;
+            if (tokenSource != null)
             {
-                cts.Cancel();
-                cts.Dispose();
+                tokenSource.Cancel();
+                tokenSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }

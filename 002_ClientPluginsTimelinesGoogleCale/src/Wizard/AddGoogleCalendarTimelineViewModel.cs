@@ -163,7 +163,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 Title = !string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? State.EditedTimeline.DisplayName : Translation.Current["WebPlugins.AddGoogleCalendar.WizardName"];
 
-                await LoadCalendarListAsync();
+                // A load failure becomes the shown error instead of escaping this async void
+                // method.
+                try
+                {
+                    await LoadCalendarListAsync();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNew;
@@ -289,10 +298,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["WebPlugins.AddGoogleCalendar.WizardName"];
             timeline.UpdateInterval = TimeSpan.FromMinutes(5);
 
-            var calendarsToShow = CalendarList.Where(v => v.IsChecked).ToArray();
-            // At least one calendar must be checked. Otherwise the error is shown, nothing is
-            // added or updated, and the page does not finish. The exception message is a
-            // translation key.
+            var calendarsToShow = (CalendarList ?? new GoogleCalendarListItem[0]).Where(v => v.IsChecked).ToArray();
+            // At least one calendar must be checked, and none is when the list failed to load.
+            // Otherwise the error is shown, nothing is added or updated, and the page does not
+            // finish. The exception message is a translation key.
             if (calendarsToShow.Any() == false)
             {
                 Error = new ArgumentException("WebPlugins.AddGoogleCalendar.NoSourcesSelected");

@@ -59,6 +59,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 if (outlookCalendars == value) return;
                 outlookCalendars = value;
                 OnPropertyChanged(nameof(OutlookCalendars));
+                OnPropertyChanged(nameof(MultipleCalendars));
             }
         }
 
@@ -87,8 +88,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         }
 
         /// <summary>
-        /// Only reads the current list; nothing here raises a change notification for this property
-        /// when OutlookCalendars is replaced.
+        /// Only reads the current list; the OutlookCalendars setter raises the change notification
+        /// for this property when the list is replaced.
         /// </summary>
         public bool MultipleCalendars => OutlookCalendars != null && OutlookCalendars.Count > 1;
 

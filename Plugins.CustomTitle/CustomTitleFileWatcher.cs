@@ -41,10 +41,10 @@ namespace Plugins.CustomTitle
 				{
 					_fileWatcher = new FileSystemWatcher(_watchedDir, _watchedName);
 					_fileWatcher.IncludeSubdirectories = false;
-					_fileWatcher.Created += dirWatcher_Event;
-					_fileWatcher.Changed += dirWatcher_Event;
-					_fileWatcher.Deleted += dirWatcher_Event;
-					_fileWatcher.Renamed += dirWatcher_Event;
+					_fileWatcher.Created += fileWatcher_Event;
+					_fileWatcher.Changed += fileWatcher_Event;
+					_fileWatcher.Deleted += fileWatcher_Event;
+					_fileWatcher.Renamed += fileWatcher_Event;
 					_fileWatcher.EnableRaisingEvents = true;
 
 					// Watches the parent folder because renaming the watched folder itself is
@@ -68,10 +68,10 @@ namespace Plugins.CustomTitle
 				if (_fileWatcher != null)
 				{
 					_fileWatcher.EnableRaisingEvents = false;
-					_fileWatcher.Created -= dirWatcher_Event;
-					_fileWatcher.Changed -= dirWatcher_Event;
-					_fileWatcher.Deleted -= dirWatcher_Event;
-					_fileWatcher.Renamed -= dirWatcher_Event;
+					_fileWatcher.Created -= fileWatcher_Event;
+					_fileWatcher.Changed -= fileWatcher_Event;
+					_fileWatcher.Deleted -= fileWatcher_Event;
+					_fileWatcher.Renamed -= fileWatcher_Event;
 
 					_fileWatcher.Dispose();
 					_fileWatcher = null;
@@ -88,7 +88,7 @@ namespace Plugins.CustomTitle
 			}
 		}
 
-		private void dirWatcher_Event(object sender, FileSystemEventArgs e)
+		private void fileWatcher_Event(object sender, FileSystemEventArgs e)
 		{
 			lock (_syncObject)
 			{

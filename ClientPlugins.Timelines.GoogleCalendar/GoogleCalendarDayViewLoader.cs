@@ -44,7 +44,7 @@ public class GoogleCalendarDayViewLoader: IDayViewLoader
                                                                   // Throws if the key is not a GoogleCalendarTimeline.
                                                                   // The inner catch then reports that timeline with a
                                                                   // null result and the exception.
-                                                                  var x = _googleCalendarImporter.GetEvents(
+                                                                  var activities = _googleCalendarImporter.GetEvents(
                                                                       ((GoogleCalendarTimeline)a).TimelineKey,
                                                                       () => this._timelineEntityFactory.Create<Group>(timeline),
                                                                       () => this._timelineEntityFactory.Create<Activity>(timeline),
@@ -53,7 +53,7 @@ public class GoogleCalendarDayViewLoader: IDayViewLoader
 
                                                                   // Google Calendar supplies no folders, so an empty
                                                                   // array is passed.
-                                                                  return new DayViewLoadResult(x, new Folder[]
+                                                                  return new DayViewLoadResult(activities, new Folder[]
                                                                   {
                                                                   }, null);
 

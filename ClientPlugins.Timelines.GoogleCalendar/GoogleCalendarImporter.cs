@@ -37,26 +37,26 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             // Blocks until the service has fetched all requested calendars.
             return m_googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds)
-                .Result.SelectMany(a => // CalendarEventGroup
+                .Result.SelectMany(calendar => // CalendarEventGroup
                 {
                     // The day start shift is read once per calendar, not once per event.
                     var dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShift(); // get snapshot once to not query each DayStartShiftAppSetting individually.
                     var group = createGroup();
-                    group.SourceId = a.Id;
-                    group.DisplayName = a.Title;
-                    group.Color = a.Color;
+                    group.SourceId = calendar.Id;
+                    group.DisplayName = calendar.Title;
+                    group.Color = calendar.Color;
                     group.DisplayKey = group.DisplayName;
 
                     // All-day events are dropped. The overlap test is strict, so an event ending
                     // exactly at the shifted start of from is left out.
-                    return a.CalendarEvents
+                    return calendar.CalendarEvents
                         .Where(calEvent => !calEvent.IsAllDay && calEvent.EndTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift) && calEvent.StartTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift))
                         .Select(calEvent =>
                         {
                             var activity = createActivity();
                             // Prefixing the calendar id keeps the same event id in two calendars
                             // distinct, e.g. "work/abc".
-                            activity.SourceId = a.Id + "/" + calEvent.Id;
+                            activity.SourceId = calendar.Id + "/" + calEvent.Id;
                             // The location is added only when present, e.g. "Standup (Room 4)".
                             activity.DisplayName = calEvent.Summary + (string.IsNullOrEmpty(calEvent.Location) ? "" : " (" + calEvent.Location + ")");
                             var description = calEvent.Description;

@@ -53,14 +53,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
                 // The timeline key is the user id in the data store, so each timeline keeps its
                 // own stored token; with no stored token this opens a browser sign-in.
-                var credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(
+                return await GoogleWebAuthorizationBroker.AuthorizeAsync(
                     clientSecret,
                     googleScopes,
                     timelineKey,
                     cancellationToken,
                     _dataStore).ConfigureAwait(false);
-
-                return credential;
             }
             catch (ArgumentException)
             {
@@ -84,9 +82,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
             var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
-            var calendarListRequest = await GoogleApiService.GetCalendarListAsync(calendarService);
+            var calendarList = await GoogleApiService.GetCalendarListAsync(calendarService);
 
-            return calendarListRequest.Items.Select(CalendarListEntryToGoogleCalendarListItem).ToArray();
+            return calendarList.Items.Select(CalendarListEntryToGoogleCalendarListItem).ToArray();
         }
 
         private async Task UpdateColorsAsync(string timelineKey)
@@ -107,11 +105,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             });
         }
 
-        private System.Windows.Media.Color GetColor(Int32 colorId)
+        private System.Windows.Media.Color GetColor(Int32 argb)
         {
-            // colorId is read as a packed ARGB value; for example 0xFF336699 gives A 255, R 51, G
+            // The colour is a packed ARGB value; for example 0xFF336699 gives A 255, R 51, G
             // 102, B 153.
-            var drawingColor = System.Drawing.Color.FromArgb(colorId);
+            var drawingColor = System.Drawing.Color.FromArgb(argb);
             return System.Windows.Media.Color.FromArgb(drawingColor.A, drawingColor.R, drawingColor.G, drawingColor.B);
         }
 

@@ -264,12 +264,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// CanMoveToNextPage runs this on a worker task. The body is marshalled to the UI thread
         /// because it raises property changes, may show an error dialog and changes wizard state.
         /// </summary>
-        private bool GetCredentials()
+        private bool SaveTimeline()
         {
-            return Application.Current.Dispatcher.Invoke(() => GetCredentialsInternal());
+            return Application.Current.Dispatcher.Invoke(() => SaveTimelineInternal());
         }
 
-        private bool GetCredentialsInternal()
+        private bool SaveTimelineInternal()
         {
             // The status is hidden first so that a validation failure below shows it again,
             // together with the new error.
@@ -328,7 +328,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         public override async Task<bool> CanMoveToNextPage()
         {
             return await Task.Factory
-                .StartNew(() => GetCredentials());
+                .StartNew(() => SaveTimeline());
         }
 
         public override WizardModel<TimelineEditorWizardState> GetNextPage()

@@ -45,9 +45,9 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
                 outlookCalendarTimeline.UseCategories,
                 () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                 () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift),
-                WindowsDayStartShiftHelper.AsEndDateTime(day, (TimeSpan)dayStartShift),
-                (TimeSpan)dayStartShift);
+                WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
+                WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift),
+                dayStartShift);
 
             // Sorting is only within one day, so events that fall in different days keep the order
             // in which the days are visited.

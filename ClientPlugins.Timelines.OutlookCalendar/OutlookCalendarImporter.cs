@@ -120,13 +120,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     // Subject groups are rebuilt per calendar, so equal subjects in two calendars
                     // get separate group objects.
-                    var categoryGroups = new Dictionary<string, Group>();
-                    var e = filteredEvents.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, filteredEvents, null);
-                    while (!(e is null))
+                    var subjectGroups = new Dictionary<string, Group>();
+                    var item = filteredEvents.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, filteredEvents, null);
+                    while (!(item is null))
                     {
-                        var start = (DateTime)e.GetType().InvokeMember("Start", System.Reflection.BindingFlags.GetProperty, null, e, null);
-                        var end = (DateTime)e.GetType().InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, e, null);
-                        var allDayEvent = (bool)e.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, e, null);
+                        var start = (DateTime)item.GetType().InvokeMember("Start", System.Reflection.BindingFlags.GetProperty, null, item, null);
+                        var end = (DateTime)item.GetType().InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, item, null);
+                        var allDayEvent = (bool)item.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, item, null);
                         // Restrict filters loosely, so timed items are checked again and
                         // zero-length items are dropped. All-day items are kept only when their
                         // start, unshifted, is not after the shifted start of the day holding
@@ -134,16 +134,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         if ((!allDayEvent && start <= to && end >= from && start < end) ||
                             (allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift)))
                         {
-                            var subject = e.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, e, null).ToString();
-                            var requiredAttendees = InvokeMember(e, "RequiredAttendees", BindingFlags.GetProperty).ToString();
-                            var location = InvokeMember(e, "Location", BindingFlags.GetProperty).ToString();
-                            var entryId = InvokeMember(e, "EntryID", BindingFlags.GetProperty).ToString();
-                            var body = InvokeMember(e, "Body", BindingFlags.GetProperty).ToString();
+                            var subject = item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null).ToString();
+                            var requiredAttendees = InvokeMember(item, "RequiredAttendees", BindingFlags.GetProperty).ToString();
+                            var location = InvokeMember(item, "Location", BindingFlags.GetProperty).ToString();
+                            var entryId = InvokeMember(item, "EntryID", BindingFlags.GetProperty).ToString();
+                            var body = InvokeMember(item, "Body", BindingFlags.GetProperty).ToString();
 
                             Activity activity = getNewActivity();
                             activity.SourceId = entryId;
                             activity.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : " (" + location + ")");
-                            var categories = e.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, e, null).ToString();
+                            var categories = item.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, item, null).ToString();
 
                             if (useCategories)
                             {
@@ -153,17 +153,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             {
                                 // Subject keys are lowercased, so "Standup" and "standup" share
                                 // one group, named after the first spelling seen.
-                                if (!categoryGroups.ContainsKey(subject.ToLower()))
+                                if (!subjectGroups.ContainsKey(subject.ToLower()))
                                 {
                                     var newGroup = getNewGroup();
                                     newGroup.DisplayName = subject;
                                     newGroup.DisplayKey = newGroup.DisplayName;
                                     newGroup.Color = RandomColorGenerator.GetRandomColor(subject);
                                     newGroup.SourceId = subject;
-                                    categoryGroups.Add(subject.ToLower(), newGroup);
+                                    subjectGroups.Add(subject.ToLower(), newGroup);
                                 }
 
-                                activity.Group = categoryGroups[subject.ToLower()];
+                                activity.Group = subjectGroups[subject.ToLower()];
                             }
 
                             string description;
@@ -180,8 +180,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             // the formatted texts.
                             activity.TooltipDescription = description;
 
-                            var displayDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, description);
-                            activity.DetailsDescription = displayDescription;
+                            activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, description);
                             activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, description);
 
                             if (allDayEvent)
@@ -203,8 +202,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         }
                         // Each item is released before advancing so COM references do not pile up
                         // across large calendars.
-                        Marshal.ReleaseComObject(e);
-                        e = filteredEvents.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, filteredEvents, null);
+                        Marshal.ReleaseComObject(item);
+                        item = filteredEvents.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, filteredEvents, null);
                     }
                     Marshal.ReleaseComObject(filteredEvents);
                     Marshal.ReleaseComObject(calendarItems);
@@ -272,14 +271,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             object folders,
             int depth)
         {
-            object fol = folders.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, folders, null);
-            while (!(fol is null))
+            object folder = folders.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, folders, null);
+            while (!(folder is null))
             {
                 try
                 {
-                    object defaultFolderType = fol.GetType().InvokeMember("DefaultItemType", System.Reflection.BindingFlags.GetProperty, null, fol, null);
+                    object defaultFolderType = folder.GetType().InvokeMember("DefaultItemType", System.Reflection.BindingFlags.GetProperty, null, folder, null);
 
-                    var folderName = fol.GetType().InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, fol, null);
+                    var folderName = folder.GetType().InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, folder, null);
                     // A default item type of 1 (appointment items) marks a calendar folder.
                     if ((int)defaultFolderType == 1)
                     {
@@ -289,13 +288,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 Name = string.IsNullOrEmpty(currentDisplayPath)
                                     ? folderName.ToString()
                                     : currentDisplayPath + " / " + (folderName?.ToString()),
-                                Id = fol.GetType()
-                                    .InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, fol, null)
+                                Id = folder.GetType()
+                                    .InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, folder, null)
                                     .ToString()
                             });
                     }
 
-                    var subFolders = fol.GetType().InvokeMember("Folders", System.Reflection.BindingFlags.GetProperty, null, fol, null);
+                    var subFolders = folder.GetType().InvokeMember("Folders", System.Reflection.BindingFlags.GetProperty, null, folder, null);
                     // Descends below calendar folders at any depth, but other folders only at the
                     // top two levels, which keeps the walk short in large mailboxes.
                     if ((int)defaultFolderType == 1 || depth <= 1)
@@ -314,9 +313,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(fol);
+                    Marshal.ReleaseComObject(folder);
                     // Advancing in finally keeps the loop going even after a failing folder.
-                    fol = folders.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, folders, null);
+                    folder = folders.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, folders, null);
                 }
             }
         }

@@ -122,9 +122,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             var category = categories.Split(';').First().Trim();
             // Only the first category counts: "Work; Travel" is matched as "Work". The match is
             // case-sensitive and exact, and an unknown name falls back to the default.
-            var result = this.FirstOrDefault(g => g.DisplayName == category) ?? DefaultGroup;
-
-            return result;
+            return this.FirstOrDefault(g => g.DisplayName == category) ?? DefaultGroup;
         }
     }
 }

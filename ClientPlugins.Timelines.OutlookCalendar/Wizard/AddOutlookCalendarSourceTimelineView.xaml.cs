@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows.Markup;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Common;
-using AppLanguage = ClientPlugins.Timelines.OutlookCalendar.Wizard.AppLanguage;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
 

@@ -79,14 +79,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             var response = await GetCalendars().ConfigureAwait(false);
             // Calendars with no colour get the default colour; every item starts unchecked.
-            return response.Select(_ => new Office365CalendarViewModelItem
+            return response.Select(calendar => new Office365CalendarViewModelItem
                 {
-                    Id = _.Id,
-                    Name = _.Name,
+                    Id = calendar.Id,
+                    Name = calendar.Name,
                     IsChecked = false,
-                    CalendarColor = ClientColorHelper.FromArgb(_.Color.IsNullOrEmpty()
+                    CalendarColor = ClientColorHelper.FromArgb(calendar.Color.IsNullOrEmpty()
                         ? Office365DefaultCalendarColor.Get()
-                        : ColorHelper.ToArgb(_.Color)),
+                        : ColorHelper.ToArgb(calendar.Color)),
                 })
                 .ToArray();
         }

@@ -256,7 +256,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 : ColorHelper.RgbValuesToColor(69, 121, 196);
         }
 
-        private bool OperateWizard()
+        private bool SaveTimeline()
         {
             try
             {
@@ -352,7 +352,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             return true;
         }
         /// <summary>
-        /// Validation runs inside Task.Run, so this hops back to the UI dispatcher; OperateWizard
+        /// Validation runs inside Task.Run, so this hops back to the UI dispatcher; SaveTimeline
         /// reads bound properties, shows a message box and changes the timeline, all of which must
         /// happen on the UI thread.
         /// </summary>
@@ -360,10 +360,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private bool CanMoveCore()
         {
             // Bad or empty input is quietly reset to "5" rather than blocking the page.
-            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var tmpValue))
+            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
                 UpdateInterval = "5";
 
-            if (!OperateWizard())
+            if (!SaveTimeline())
             {
                 // The connection status panel is shown for any failure except the "no calendar
                 // selected" case, which has its own message.

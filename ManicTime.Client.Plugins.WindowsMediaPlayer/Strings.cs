@@ -38,7 +38,7 @@ internal sealed class Strings
         {
             var assembly = Assembly.GetExecutingAssembly();
 
-            using (var stream = u.ef(assembly.GetManifestResourceStream(DecodeString(0))))
+            using (var stream = StringTableStream.Unpack(assembly.GetManifestResourceStream(DecodeString(0))))
             using (var reader = new BinaryReader(stream))
             {
                 var length = stream.Length;

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Plugins.Common;
 using System;
-using TimeSpan = System.TimeSpan;
 using UIAComWrapper;
 
 namespace ManicTime.Client.Plugins.WindowsMediaPlayer

@@ -4,7 +4,7 @@ using System.IO;
 /// The step of the hidden string table that would unpack its resource stream. No decoder is
 /// written here: the stream is handed back as it is given.
 /// </summary>
-internal static class u
+internal static class StringTableStream
 {
-    public static Stream ef(Stream stream) => stream;
+    public static Stream Unpack(Stream stream) => stream;
 }

@@ -21,15 +21,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly IPE _passwordProtection;
         private readonly GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE passwordProtection, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _passwordProtection = passwordProtection;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -53,7 +53,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Blocks the caller until all events for the range are fetched; a failed fetch
             // surfaces here as an exception.
             var exchangeActivities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, createEmptyGroup, createEmptyActivity,
-                fromLocal, toLocal, _office365CalenderService, _iIpe.Decrypt, shift);
+                fromLocal, toLocal, _office365CalenderService, _passwordProtection.Decrypt, shift);
 
             // Sorted by end time, latest first. Because of yield, the fetch runs only when
             // enumeration starts, not when Enumerate is called.

@@ -21,15 +21,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly IPE _passwordProtection;
         private readonly GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE passwordProtection, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _passwordProtection = passwordProtection;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -55,7 +55,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         if (timeline.AccessToken != null)
                             _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
                         var activities = ExchangeCalendarImporter.GetEvents(timeline, createEmptyGroup, createEmptyActivity,
-                            fromLocalTime, toLocalTime, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.StartOfDay);
+                            fromLocalTime, toLocalTime, _office365CalenderService, _passwordProtection.Decrypt, _globalAppSettings.StartOfDay);
                         // Calendar meetings bring no folders, so an empty array is passed.
                         var result = new DayViewLoadResult(activities, new Folder[0], null);
                         resultDictionary.Add(key, result);

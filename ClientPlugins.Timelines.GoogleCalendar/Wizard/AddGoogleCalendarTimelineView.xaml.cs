@@ -2,7 +2,6 @@ using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Client.Main.Views;
 using System.Windows;
 using System.Windows.Controls;
-using GoogleCalendar=ClientPlugins.Timelines.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
